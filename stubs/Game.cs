@@ -107,7 +107,7 @@ namespace Nivalis
             gameplay.invertYAxis = ToggleRow(content, "InvertYAxis", "Invert Y Axis");
             gameplay.disableHeadBob = ToggleRow(content, "DisableHeadBob", "Disable Head Bob");
             gameplay.mouseInvertLook = ToggleRow(content, "MouseInvertLook", "Invert Mouse Look");
-            var language = Row<ChoiceSettingUI>(content, "Language", "Language");
+            var language = gameplay.language = Row<ChoiceSettingUI>(content, "Language", "Language");
             MakeButton("Previous", language.transform, "<", 150, localized: false);
             language.choiceName = Text("Choice", language.transform, "English", 250);
             MakeButton("Next", language.transform, ">", 350, localized: false);

@@ -25,6 +25,7 @@ public abstract class GameTest : IDisposable
     protected static readonly string ConfigDir;
     static readonly StringWriter _log = new();
     readonly int _logStart;
+    readonly List<GameObject> _menus = new();
     protected MainMenuUI Menu;
 
     static GameTest()
@@ -50,10 +51,12 @@ public abstract class GameTest : IDisposable
         for (int i = 0; i < count; i++) Application.RunFrame();
     }
 
-    /// <summary>The main menu, after its first frame.</summary>
-    protected MainMenuUI OpenMenu()
+    /// <summary>The main menu, after its first frame; the game's objects can be changed before it.</summary>
+    protected MainMenuUI OpenMenu(Action<MainMenuUI> change = null)
     {
         Menu = GameUi.BuildMainMenu();
+        _menus.Add(Menu.transform.parent.gameObject);
+        change?.Invoke(Menu);
         Frame();
         return Menu;
     }
@@ -99,8 +102,8 @@ public abstract class GameTest : IDisposable
         {
             Settings.Hide();
             Frame();
-            UnityEngine.Object.DestroyImmediate(Menu.transform.parent.gameObject);
         }
+        _menus.ForEach(UnityEngine.Object.DestroyImmediate);
         // The tests' own pages and plug-ins have ids that start with "test.".
         foreach (var page in ModSettings.RegisteredPages.Where(p => p.Id.StartsWith("test.")).ToList())
             ModSettings.Unregister(page.Id);
