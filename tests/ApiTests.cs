@@ -121,11 +121,7 @@ public class ShowAllPluginsTests : GameTest
     [BepInPlugin("test.selfregistered", "Self Registered", "1.0")]
     class SelfRegisteredMod : BasePlugin
     {
-        public override void Load()
-        {
-            Config.Bind("General", "Size", 2, "");
-            ModSettings.Register(this, "Self");
-        }
+        public override void Load() => Config.Bind("General", "Size", 2, "");
     }
 
     static ShowAllPluginsTests()
@@ -137,6 +133,7 @@ public class ShowAllPluginsTests : GameTest
     [Fact]
     public void ShowAllPlugins_GivesOtherPluginsWithEntriesAnAutomaticPage()
     {
+        ModSettings.Register((BasePlugin)IL2CPPChainloader.Instance.Plugins["test.selfregistered"].Instance, "Self");
         Assert.DoesNotContain(ModSettings.VisiblePages(), p => p.Id == "test.unregistered");
 
         Plugin.ShowAllPlugins.Value = true;
@@ -145,7 +142,7 @@ public class ShowAllPluginsTests : GameTest
         Assert.Equal("Unregistered Mod", auto.DisplayName);
         Assert.Same(auto, ModSettings.VisiblePages().Single(p => p.Id == "test.unregistered"));
         Assert.DoesNotContain(pages, p => p.Id == "test.empty");
-        Assert.Single(pages, p => p.Id == "test.selfregistered");
+        Assert.Equal("Self", Assert.Single(pages, p => p.Id == "test.selfregistered").DisplayName);
         Assert.Single(pages, p => p.Id == Plugin.Guid);
     }
 }
