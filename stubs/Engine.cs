@@ -34,8 +34,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public override string ToString() => name;
-
         /// <summary>Clones the hierarchy with its components; references inside it point at the copies, and events keep their listeners.</summary>
         public static GameObject Instantiate(GameObject original, Transform parent)
         {
@@ -301,7 +299,7 @@ namespace UnityEngine
                 behaviour.started = true;
                 Send(behaviour, "Start");
             }
-            foreach (var behaviour in ActiveBehaviours()) Send(behaviour, "Update");
+            foreach (var behaviour in ActiveBehaviours().Where(b => b.started)) Send(behaviour, "Update");
             foreach (var obj in toDestroy.ToArray()) Object.DestroyImmediate(obj);
             toDestroy.Clear();
         }
@@ -333,16 +331,8 @@ namespace UnityEngine
         }
     }
 
-    public struct Vector2
+    public record struct Vector2(float x, float y)
     {
-        public float x, y;
-
-        public Vector2(float x, float y)
-        {
-            this.x = x;
-            this.y = y;
-        }
-
         public static Vector2 zero => new(0, 0);
         public static Vector2 one => new(1, 1);
 
@@ -354,60 +344,19 @@ namespace UnityEngine
         public override string ToString() => $"({x:F2}, {y:F2})";
     }
 
-    public struct Vector3
+    public record struct Vector3(float x, float y, float z)
     {
-        public float x, y, z;
-
-        public Vector3(float x, float y, float z)
-        {
-            this.x = x;
-            this.y = y;
-            this.z = z;
-        }
-
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     }
 
-    public struct Vector4
+    public record struct Vector4(float x, float y, float z, float w);
+
+    public record struct Rect(float x, float y, float width, float height)
     {
-        public float x, y, z, w;
-
-        public Vector4(float x, float y, float z, float w)
-        {
-            this.x = x;
-            this.y = y;
-            this.z = z;
-            this.w = w;
-        }
-    }
-
-    public struct Rect
-    {
-        public float x, y, width, height;
-
-        public Rect(float x, float y, float width, float height)
-        {
-            this.x = x;
-            this.y = y;
-            this.width = width;
-            this.height = height;
-        }
-
         public Vector2 size => new(width, height);
     }
 
-    public struct Color
-    {
-        public float r, g, b, a;
-
-        public Color(float r, float g, float b, float a)
-        {
-            this.r = r;
-            this.g = g;
-            this.b = b;
-            this.a = a;
-        }
-    }
+    public record struct Color(float r, float g, float b, float a);
 
     public static class Mathf
     {

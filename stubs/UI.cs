@@ -170,7 +170,7 @@ namespace UnityEngine.UI
 
     public class ContentSizeFitter : MonoBehaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public enum FitMode { Unconstrained, PreferredSize }
 
         public FitMode verticalFit { get; set; }
     }
@@ -195,9 +195,9 @@ namespace TMPro
     public class TMP_FontAsset : UnityEngine.Object { }
 
     [Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16 }
+    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, UpperCase = 16 }
 
-    public enum TextAlignmentOptions { Left, Center, Right, BottomLeft, MidlineRight }
+    public enum TextAlignmentOptions { BottomLeft, MidlineRight }
 
     public class TextMeshProUGUI : Graphic
     {
