@@ -206,10 +206,9 @@ public class ModsTabTests : GameTest
     [Fact]
     public void RestoreDefaults_ResetsVisibleEntriesOnly()
     {
-        var hidden = _config = NewConfig("restore");
-        var secret = hidden.Bind("General", "Secret", 1, "");
-        RegisterRowsPage().Hide(_config.Bind("General", "Seed", 42, ""));
-        var seed = (ConfigEntry<int>)_config.Values.Single(e => e.Definition.Key == "Seed");
+        var page = RegisterRowsPage();
+        var seed = _config.Bind("General", "Seed", 42, "");
+        page.Hide(seed);
         OpenModsPage();
         _speed.Value = 0.5f;
         seed.Value = 7;
@@ -218,7 +217,6 @@ public class ModsTabTests : GameTest
         Assert.Equal(1f, _speed.Value);
         Assert.Equal("1.000", Shown("Speed"));
         Assert.Equal(7, seed.Value);
-        Assert.Equal(1, secret.Value);
     }
 
     [Fact]
