@@ -25,6 +25,12 @@ public class LoadTests : GameTest
         Assert.Equal("Mod Settings", own.DisplayName);
         Assert.Equal(new[] { "MenuButton", "ShowAllPlugins" }, own.VisibleEntries().Select(e => e.Definition.Key));
         Assert.Contains("[Info: Nivalis Settings] Nivalis Settings 1.0.0 loaded", FullLog);
+
+        // Its driver ticks every frame: a Mods page asked for comes up on the second one.
+        OpenSettings();
+        ModsDriver.RequestModsTab(Settings);
+        Frame(2);
+        Assert.True(ModsShown);
     }
 }
 
