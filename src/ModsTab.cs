@@ -790,7 +790,7 @@ namespace NivalisSettings
         /// <summary>A setting is a key binding when it says so or its value is a key name.</summary>
         private static bool IsKeySetting(ConfigEntryBase entry) =>
             entry.Definition.Key.EndsWith("Key") ||
-            Enum.TryParse(entry.BoxedValue as string, true, out Key _);
+            Enum.GetNames(typeof(Key)).Contains(entry.BoxedValue as string, StringComparer.OrdinalIgnoreCase);
 
         private static void GetRange(ConfigEntryBase entry, out float min, out float max)
         {
