@@ -69,7 +69,7 @@ internal static class MenuPatches
         // Replacing the event drops the cloned settings listener, so a click does not also run the
         // original action.
         button.onClick = new Button.ButtonClickedEvent();
-        button.onClick.AddListener((UnityEngine.Events.UnityAction)new System.Action(() =>
+        button.onClick.AddListener((System.Action)(() =>
         {
             menu.OpenSettingsPanel();
             // The panel must be open first; the Mods page is selected frames later by ModsDriver.
