@@ -262,7 +262,7 @@ namespace NivalisSettings
 
             // The gameplay panel is cloned under the inactive holder, so the copy stays hidden
             // while it is stripped and repurposed.
-            var copy = UnityEngine.Object.Instantiate(gameplay.gameObject, _templates.transform);
+            var copy = Object.Instantiate(gameplay.gameObject, _templates.transform);
             copy.name = "NivalisModsPanel";
             var gameplayCopy = copy.GetComponent<GameplaySettingsUI>();
             _scroll = gameplayCopy.scroll;
@@ -515,7 +515,7 @@ namespace NivalisSettings
 
         private GameObject Spawn(Template template, string label, out TextMeshProUGUI value)
         {
-            var go = UnityEngine.Object.Instantiate(template.Go, _content);
+            var go = Object.Instantiate(template.Go, _content);
             go.name = "Setting";
             go.SetActive(true);
             var labelText = UiUtil.Find(go.transform, template.LabelPath)?.GetComponent<TextMeshProUGUI>();
@@ -613,7 +613,7 @@ namespace NivalisSettings
             }
             if (buttons == null || buttons.Length < 2 || valueText == null) {
                 // No arrows available; fall back to a slider over the same options.
-                if (go != null) UnityEngine.Object.Destroy(go);
+                if (go != null) Object.Destroy(go);
                 go = Spawn(_slider, label, out valueText);
                 var slider = go.GetComponentInChildren<Slider>(true);
                 slider.onValueChanged = new Slider.SliderEvent();
