@@ -782,7 +782,7 @@ namespace NivalisSettings
             // reflection because the generic argument is unknown here.
             if (acceptable != null && acceptable.GetType().IsGenericType && acceptable.GetType().GetGenericTypeDefinition() == typeof(AcceptableValueList<>)) {
                 var values = acceptable.GetType().GetProperty("AcceptableValues")?.GetValue(acceptable) as Array;
-                return values == null ? null : new List<object>(values.Cast<object>()).ToArray();
+                return values?.Cast<object>().ToArray();
             }
             return null;
         }
