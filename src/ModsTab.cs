@@ -800,11 +800,11 @@ namespace NivalisSettings
             case AcceptableValueRange<double> d: min = (float)d.MinValue; max = (float)d.MaxValue; return;
             }
             // No declared range: guess one around the default.
-            float current = Convert.ToSingle(entry.DefaultValue);
+            float defaultValue = Convert.ToSingle(entry.DefaultValue);
             // With no declared range, a default of 2.5 gives a range of 0 to 10, and a default of
             // -3 gives -12 to 12. The range always includes 0 and reaches at least 1.
-            min = Mathf.Min(0f, current * 4);
-            max = Mathf.Max(1f, Mathf.Abs(current) * 4);
+            min = Mathf.Min(0f, defaultValue * 4);
+            max = Mathf.Max(1f, Mathf.Abs(defaultValue) * 4);
         }
 
         private static float RoundForRange(float value, float range)
