@@ -589,7 +589,7 @@ namespace NivalisSettings
             // A value missing from the options counts as the first option, so stepping and the
             // fallback slider still start from a valid index.
             int CurrentIndex() => Math.Max(0, Array.FindIndex(options, o => Equals(o, entry.BoxedValue)));
-            void ShowValue(float v)
+            void SetFromSlider(float v)
             {
                 // The fallback slider's value is clamped to a valid option index before it is
                 // stored.
@@ -620,7 +620,7 @@ namespace NivalisSettings
                 slider.minValue = 0;
                 slider.maxValue = options.Length - 1;
                 slider.wholeNumbers = true;
-                slider.onValueChanged.AddListener((Action<float>)ShowValue);
+                slider.onValueChanged.AddListener((Action<float>)SetFromSlider);
                 _refreshers.Add(() => { slider.SetValueWithoutNotify(CurrentIndex()); if (valueText != null) valueText.text = entry.BoxedValue.ToString(); });
                 return;
             }
