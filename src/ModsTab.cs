@@ -722,7 +722,7 @@ namespace NivalisSettings
             element.ignoreLayout = true;
             var image = overlay.AddComponent<Image>();
             // A fully transparent image still takes raycasts, which gives the button its hit area.
-            image.color = new Color(0, 0, 0, 0);
+            image.color = Color.clear;
             var button = overlay.AddComponent<Button>();
             button.transition = Selectable.Transition.None;
             button.onClick = new Button.ButtonClickedEvent();

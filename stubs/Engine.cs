@@ -356,7 +356,10 @@ namespace UnityEngine
         public Vector2 size => new(width, height);
     }
 
-    public record struct Color(float r, float g, float b, float a);
+    public record struct Color(float r, float g, float b, float a)
+    {
+        public static Color clear => new(0, 0, 0, 0);
+    }
 
     public static class Mathf
     {
