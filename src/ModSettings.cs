@@ -14,7 +14,7 @@ namespace NivalisSettings;
 /// </summary>
 public static class ModSettings
 {
-	public const string Guid = "com.ixratra.nivalissettings";
+	public const string Guid = Plugin.Guid;
 
 	/// <summary>Bumped on every registration change so the driver can rebuild.</summary>
 	internal static int Version { get; private set; }
