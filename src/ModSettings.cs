@@ -191,10 +191,10 @@ public sealed class ModPage
 	/// <summary>The page's content grouped by section, visible parts only.</summary>
 	internal List<(string section, List<Item> items)> Layout()
 	{
-		var sections = new List<(string, List<Item>)>();
+		var sections = new List<(string section, List<Item> items)>();
 		List<Item> Get(string name)
 		{
-			foreach (var s in sections) if (s.Item1 == name) return s.Item2;
+			foreach (var s in sections) if (s.section == name) return s.items;
 			var list = new List<Item>();
 			sections.Add((name, list));
 			return list;
@@ -214,7 +214,7 @@ public sealed class ModPage
 			Get(section).Add(new Item(label, action));
 
 		// Debug section last
-		return sections.OrderBy(s => s.Item1 == "Debug" ? 1 : 0).ToList();
+		return sections.OrderBy(s => s.section == "Debug" ? 1 : 0).ToList();
 	}
 
 	/// <summary>
