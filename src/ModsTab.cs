@@ -103,7 +103,7 @@ namespace NivalisSettings
             }
         }
 
-        /// <summary>"Menu ? Mods" from the pause menu: open the settings window on our tab.</summary>
+        /// <summary>"Menu -> Mods" from the pause menu: open the settings window on our tab.</summary>
         public void ShowMods()
         {
             // Turning the tab toggle on goes through the controller listener added in
